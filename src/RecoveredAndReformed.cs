@@ -3,6 +3,7 @@ using BepInEx.Configuration;
 using R2API;
 using RoR2;
 using RoR2.Artifacts;
+using RoR2.Orbs;
 using RoR2.UI;
 using UnityEngine;
 using UnityEngine.Networking;
@@ -512,6 +513,46 @@ namespace RecoveredAndReformed
             LanguageAPI.Add("EQUIPMENT_ORBONUSE_PICKUP", "Release homing wisps at nearby enemies.");
             OrbOnUse.descriptionToken = "EQUIPMENT_ORBONUSE_DESC";
             LanguageAPI.Add("EQUIPMENT_ORBONUSE_DESC", $"Release <style=cIsDamage>{OrbOnUseCount.Value}</style> homing wisps that seek out enemies within <style=cIsUtility>{OrbOnUseRange.Value}m</style>, each dealing <style=cIsDamage>{OrbOnUseDamage.Value * 100f}% damage</style>.");
+        }
+
+        // Releases the wisps at the enemies nearest to the user, split between them in turn.
+        static bool PerformBottledWisps(On.RoR2.EquipmentSlot.orig_PerformEquipmentAction orig, EquipmentSlot self, EquipmentDef def)
+        {
+            if (def != OrbOnUse) return orig(self, def);
+            // Only the server fires. Clients, a disabled slot or a missing body return false, which
+            // counts as not used.
+            if (!NetworkServer.active || self.equipmentDisabled || !self.characterBody) return false;
+
+            var body = self.characterBody;
+            var search = new BullseyeSearch
+            {
+                teamMaskFilter = TeamMask.GetEnemyTeams(body.teamComponent.teamIndex),
+                searchOrigin = body.corePosition,
+                maxDistanceFilter = OrbOnUseRange.Value,
+                sortMode = BullseyeSearch.SortMode.Distance
+            };
+            search.RefreshCandidates();
+            var targets = search.GetResults().ToList();
+            // With no enemy in range nothing is released, which counts as not used.
+            if (targets.Count == 0) return false;
+
+            // With 6 wisps and 2 enemies each gets 3; with 6 wisps and 10 enemies the 6 nearest get
+            // one each.
+            for (var i = 0; i < OrbOnUseCount.Value; i++)
+            {
+                OrbManager.instance.AddOrb(new DevilOrb
+                {
+                    origin = body.corePosition,
+                    target = targets[i % targets.Count],
+                    attacker = body.gameObject,
+                    teamIndex = body.teamComponent.teamIndex,
+                    damageValue = body.damage * OrbOnUseDamage.Value,
+                    isCrit = body.RollCrit(),
+                    procCoefficient = 1f,
+                    effectType = DevilOrb.EffectType.Wisp
+                });
+            }
+            return true;
         }
         #endregion
     }
