@@ -51,6 +51,7 @@ public class EquipmentTests
         AssertDamage(3 * player.damage, near);
         AssertDamage(0f, far);
         Assert.False(target.HasBuff(Recovered.Irradiated));
+        Assert.Same(RoR2Content.Buffs.Poisoned.iconSprite, Recovered.Irradiated.iconSprite);
         // The text was built at the start, with the pulses edited to 0.
         Assert.Contains("every <style=cIsDamage>8</style> seconds", Language.GetString("EQUIPMENT_IRRADIATINGLASER_DESC"));
     }

@@ -1,7 +1,6 @@
 using R2API;
 using RoR2;
 using UnityEngine;
-using Object = UnityEngine.Object;
 
 namespace RecoveredAndReformed.Tests;
 
@@ -18,19 +17,27 @@ public class LookupTests
         Assert.Null(MonsterLookup.Find("nothing", "at all"));
     }
 
+    static CharacterSpawnCard Card(string name, GameObject master)
+    {
+        var card = ScriptableObject.CreateInstance<CharacterSpawnCard>();
+        card.name = name;
+        card.prefab = master;
+        return card;
+    }
+
     [Fact]
     public void OriginalsWinOverClonesAndUnregisteredMastersAreSkipped()
     {
         World.Begin();
-        var clone = Object.Instantiate(Golem);
-        var stray = ScriptableObject.CreateInstance<CharacterSpawnCard>();
-        stray.name = "cscStray";
-        stray.prefab = new GameObject("StrayMaster");
+        var master = new GameObject("TwinMaster");
+        ContentAddition.AddMaster(master);
+        var clone = Card("cscTwin(Clone)", master);
+        var original = Card("cscTwin", master);
+        Card("cscStray", new GameObject("StrayMaster"));
         Time.Simulate(Time.fixedDeltaTime);
         Assert.Null(MonsterLookup.Find("cscStray"));
-        Assert.Same(Golem, MonsterLookup.Find("GolemMaster"));
-        Assert.Same(clone, MonsterLookup.Find("cscGolem(Clone)"));
-        Object.Destroy(clone);
+        Assert.Same(original, MonsterLookup.Find("TwinMaster"));
+        Assert.Same(clone, MonsterLookup.Find("cscTwin(Clone)"));
     }
 
     [Fact]

@@ -15,6 +15,22 @@ public class RunnerTests
     }
 
     [Fact]
+    public void CartIsSetUpAndRegistered()
+    {
+        var body = World.Asset<GameObject>("Junk_DLC4/Cart/CartBody.prefab");
+        var stats = body.GetComponent<CharacterBody>();
+        Assert.Equal((1, 800f, "CART_BODY_NAME"), (stats.baseJumpCount, stats.baseMaxHealth, stats.baseNameToken));
+        var machine = body.GetComponent<EntityStateMachine>();
+        Assert.Equal(typeof(EntityStates.GenericCharacterMain), machine.initialStateType.stateType);
+        Assert.Same(machine, body.GetComponent<CharacterDeathBehavior>().deathStateMachine);
+        var group = body.GetComponentInChildren<HurtBoxGroup>();
+        Assert.Equal((2, 1), (group.hurtBoxes.Length, group.bullseyeCount));
+        Assert.Same(Runners.kinds[0].log, body.GetComponent<DeathRewards>().logUnlockableDef);
+        Assert.Same(body, World.Asset<GameObject>("Junk_DLC4/Cart/CartMaster.prefab").GetComponent<CharacterMaster>().bodyPrefab);
+        Assert.Contains(body, BodyCatalog.bodyPrefabs);
+    }
+
+    [Fact]
     public void CartAppearsCountsDownAndEscapesWithNothingLeft()
     {
         var player = World.Begin("fungal", 1f);

@@ -57,6 +57,7 @@ public class StatTests
         Assert.Equal(0f, elite.healthBoostCoefficient);
         Assert.Equal(2f, elite.damageBoostCoefficient);
         Assert.Equal(0.00025f, Recovered.SecretSpeedEquipment.dropOnDeathChance);
+        Assert.Same(World.Asset<Sprite>("Junk_DLC1/texAffixSecretSpeedIcon.png"), Recovered.SecretSpeedEquipment.pickupIconSprite);
         Assert.Equal("Speedy Golem", string.Format(Language.GetString(elite.modifierToken), "Golem"));
         // The asset has no colour: gold, and a ramp from dark gold to white.
         var gold = new Color(1f, 0.85f, 0.35f);

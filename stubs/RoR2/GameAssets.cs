@@ -59,6 +59,7 @@ namespace RoR2
             Add<ItemTierDef>("Base/Common/LunarTierDef.asset").tier = ItemTier.Lunar;
             var wings = Add<ItemDef>("Junk_DLC1/LunarWings/LunarWings.asset");
             wings.nameToken = "ITEM_LUNARWINGS_NAME";
+            wings.pickupToken = "ITEM_LUNARWINGS_PICKUP";
             wings.hidden = true;
             wings.deprecatedTier = ItemTier.NoTier;
             var chest2 = Add<PickupDropTable>("Base/Chest2/dtChest2.asset");
