@@ -12,7 +12,7 @@ using UnityEngine;
 using UnityEngine.Networking;
 
 Paths.ConfigPath = args.Length > 0 ? args[0] : Path.Combine("BepInEx", "config");
-var seed = args.Length > 1 ? ulong.Parse(args[1]) : 1ul;
+var seed = args.Length > 1 ? ulong.Parse(args[1]) : 2ul;
 NetworkServer.active = true;
 
 // The game loads its own content, the mod loader loads the plug-ins, then the game's load ends.

@@ -154,7 +154,5 @@ namespace BepInEx.Logging
 
         void Log(string level, object data) => Console.WriteLine($"[{level,-7}:{SourceName,10}] {data}");
         public void LogError(object data) => Log("Error", data);
-        public void LogWarning(object data) => Log("Warning", data);
-        public void LogInfo(object data) => Log("Info", data);
     }
 }

@@ -18,7 +18,7 @@ namespace RoR2
 
         public string baseNameToken, subtitleNameToken;
         public float baseMaxHealth = 100f, levelMaxHealth = 30f, baseDamage = 12f, levelDamage = 2.4f;
-        public float baseMoveSpeed = 7f, levelMoveSpeed, baseAttackSpeed = 1f, levelAttackSpeed, baseJumpPower = 15f, baseCrit;
+        public float baseMoveSpeed = 7f, baseAttackSpeed = 1f, baseJumpPower = 15f, baseCrit;
         public int baseJumpCount = 1;
         public float level = 1f, radius = 1f;
         public BodyFlags bodyFlags;
@@ -50,8 +50,8 @@ namespace RoR2
             var levels = level - 1f;
             maxHealth = (baseMaxHealth + levelMaxHealth * levels) * (1f + args.healthMultAdd);
             damage = (baseDamage + levelDamage * levels) * (1f + args.damageMultAdd);
-            moveSpeed = (baseMoveSpeed + levelMoveSpeed * levels) * (1f + args.moveSpeedMultAdd);
-            attackSpeed = (baseAttackSpeed + levelAttackSpeed * levels) * (1f + args.attackSpeedMultAdd);
+            moveSpeed = baseMoveSpeed * (1f + args.moveSpeedMultAdd);
+            attackSpeed = baseAttackSpeed * (1f + args.attackSpeedMultAdd);
             jumpPower = baseJumpPower;
             maxJumpCount = baseJumpCount;
             crit = baseCrit;
@@ -60,7 +60,6 @@ namespace RoR2
         public bool RollCrit() => crit > 0f && critRng.NextDouble() * 100.0 < crit;
 
         public bool HasBuff(BuffDef buffDef) => buffs.Contains(buffDef);
-        public int GetBuffCount(BuffDef buffDef) => buffs.Count(x => x == buffDef);
 
         public void AddBuff(BuffDef buffDef)
         {

@@ -106,19 +106,15 @@ namespace RoR2
 
     public class DamageInfo
     {
-        public float damage, procCoefficient = 1f;
-        public GameObject attacker, inflictor;
+        public float damage;
+        public GameObject attacker;
         public bool crit;
-        public Vector3 position;
-        public DamageColorIndex damageColorIndex;
     }
 
     public class DamageReport(DamageInfo damageInfo, HealthComponent victim)
     {
         public DamageInfo damageInfo = damageInfo;
-        public HealthComponent victim = victim;
         public CharacterBody victimBody = victim.body;
-        public CharacterBody attackerBody = damageInfo.attacker ? damageInfo.attacker.GetComponent<CharacterBody>() : null;
     }
 
     public class GlobalEventManager
@@ -146,12 +142,10 @@ namespace RoR2
     // along it, nearest first, one per body, never the owner's; it stops where hitCallback says so.
     public class BulletAttack
     {
-        public enum FalloffModel { None, DefaultBullet }
+        public enum FalloffModel { None }
 
         public struct BulletHit
         {
-            public Vector3 point;
-            public float distance;
             public Collider collider;
             public HurtBox hitHurtBox;
         }
@@ -175,7 +169,7 @@ namespace RoR2
             var health = hit.hitHurtBox ? hit.hitHurtBox.healthComponent : null;
             var team = attack.owner ? attack.owner.GetComponent<TeamComponent>() : null;
             if (health && FriendlyFireManager.ShouldDirectHitProceed(health, team ? team.teamIndex : TeamIndex.None))
-                health.TakeDamage(new DamageInfo { damage = attack.damage, attacker = attack.owner, inflictor = attack.weapon, crit = attack.isCrit, position = hit.point, procCoefficient = attack.procCoefficient });
+                health.TakeDamage(new DamageInfo { damage = attack.damage, attacker = attack.owner, crit = attack.isCrit });
             return !hit.collider || ((1 << hit.collider.gameObject.layer) & attack.stopperMask) == 0;
         }
 
@@ -187,10 +181,10 @@ namespace RoR2
                 .Select(h => (hurtBox: h, along: Vector3.Dot(h.transform.position - origin, direction)))
                 .Where(x => x.along >= 0f && x.along <= maxDistance && Vector3.Distance(origin + direction * x.along, x.hurtBox.transform.position) <= radius)
                 .OrderBy(x => x.along).ToList();
-            foreach (var (hurtBox, along) in hits)
+            foreach (var (hurtBox, _) in hits)
             {
                 if (!struck.Add(hurtBox.healthComponent)) continue;
-                var hit = new BulletHit { point = origin + direction * along, distance = along, collider = hurtBox.GetComponent<Collider>(), hitHurtBox = hurtBox };
+                var hit = new BulletHit { collider = hurtBox.GetComponent<Collider>(), hitHurtBox = hurtBox };
                 if (!hitCallback(this, ref hit)) break;
             }
         }
@@ -200,7 +194,7 @@ namespace RoR2
     // attacker itself.
     public class BlastAttack
     {
-        public enum FalloffModel { None, Linear, SweetSpot }
+        public enum FalloffModel { None }
 
         public GameObject attacker, inflictor;
         public TeamIndex teamIndex;
@@ -215,7 +209,7 @@ namespace RoR2
         {
             foreach (var body in CharacterBody.readOnlyInstancesList.ToList())
                 if (body.gameObject != attacker && body.healthComponent.alive && body.teamComponent.teamIndex != teamIndex && Vector3.Distance(body.corePosition, position) <= radius)
-                    body.healthComponent.TakeDamage(new DamageInfo { damage = baseDamage, attacker = attacker, inflictor = inflictor, crit = crit, position = body.corePosition, procCoefficient = procCoefficient, damageColorIndex = damageColorIndex });
+                    body.healthComponent.TakeDamage(new DamageInfo { damage = baseDamage, attacker = attacker, crit = crit });
         }
     }
 
@@ -261,7 +255,7 @@ namespace RoR2.Orbs
 
         public override void OnArrival()
         {
-            if (target && target.healthComponent) target.healthComponent.TakeDamage(new DamageInfo { damage = damageValue, attacker = attacker, crit = isCrit, position = target.transform.position, procCoefficient = procCoefficient });
+            if (target && target.healthComponent) target.healthComponent.TakeDamage(new DamageInfo { damage = damageValue, attacker = attacker, crit = isCrit });
         }
     }
 

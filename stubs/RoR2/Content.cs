@@ -12,15 +12,15 @@ namespace RoR2
     public enum ItemIndex { None = -1 }
     public enum EquipmentIndex { None = -1 }
     public enum BuffIndex { None = -1 }
-    public enum ItemTier { Tier1, Tier2, Tier3, Lunar, Boss, NoTier }
+    public enum ItemTier { Tier1, Tier2, Lunar, NoTier }
     public enum TeamIndex { None = -1, Neutral, Player, Monster }
-    public enum HullClassification { Human, Golem, BeetleQueen }
+    public enum HullClassification { Human }
     public enum DamageColorIndex { Default, CritHeal }
-    public enum AttackerFiltering { Default, AlwaysHit, NeverHitSelf, AlwaysHitSelf }
+    public enum AttackerFiltering { Default, NeverHitSelf }
 
     public static class ColorCatalog
     {
-        public enum ColorIndex { None, Tier1Item, Tier2Item, Tier3Item, LunarItem, Equipment, BossItem }
+        public enum ColorIndex { None, LunarItem, Equipment }
     }
 
     public class ItemTierDef : ScriptableObject
@@ -81,10 +81,7 @@ namespace RoR2
         public string cachedName, nameToken;
     }
 
-    public class ExpansionDef : ScriptableObject
-    {
-        public string nameToken;
-    }
+    public class ExpansionDef : ScriptableObject { }
 
     public class SpawnCard : ScriptableObject
     {
@@ -264,7 +261,7 @@ namespace RoR2.Navigation
     }
 
     [Flags]
-    public enum NodeFlags { None = 0, NoCeiling = 1, TeleporterOK = 2, NoCharacterSpawn = 4 }
+    public enum NodeFlags { None = 0, NoCharacterSpawn = 4 }
 }
 
 namespace RoR2.ExpansionManagement

@@ -45,12 +45,9 @@ namespace RoR2
             fireAspect.dropOnDeathChance = 0.00025f;
             fireAspect.passiveBuffDef = (BuffDef)table["RoR2/Base/EliteFire/bdEliteFire.asset"];
             var fire = Add<EliteDef>("Base/EliteFire/edFire.asset");
-            fire.modifierToken = "ELITE_MODIFIER_FIRE";
-            fire.color = new Color32(230, 90, 40, 255);
             fire.eliteEquipmentDef = fireAspect;
             fire.healthBoostCoefficient = 4f;
             fire.damageBoostCoefficient = 2f;
-            Language.english["ELITE_MODIFIER_FIRE"] = "Blazing {0}";
             EliteCatalog.eliteDefs.Add(fire);
             CombatDirector.eliteTiers[0].eliteTypes = [fire];
             CombatDirector.eliteTiers[1].eliteTypes = [fire];
@@ -74,7 +71,6 @@ namespace RoR2
             }
 
             var expansion = Add<ExpansionDef>("DLC3/Common/DLC3.asset");
-            expansion.nameToken = "DLC3_NAME";
             var cart = Body("Junk_DLC4/Cart/CartBody", "CART_CUT_NAME", "Cart", 4f, 1, 200f, false);
             cart.AddComponent<ExpansionRequirementComponent>().requiredExpansion = expansion;
             Master("Junk_DLC4/Cart/CartMaster", null, TeamIndex.Monster, false);

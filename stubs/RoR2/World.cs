@@ -120,7 +120,7 @@ namespace RoR2
 
     public class DirectorCore : MonoBehaviour
     {
-        public enum MonsterSpawnDistance { Standard, Close, Far }
+        public enum MonsterSpawnDistance { Standard, Far }
 
         public static DirectorCore instance;
 

@@ -3,8 +3,8 @@
 namespace UnityEngine
 {
     public enum TextureFormat { RGBA32 }
-    public enum TextureWrapMode { Repeat, Clamp }
-    public enum FilterMode { Point, Bilinear }
+    public enum TextureWrapMode { Clamp }
+    public enum FilterMode { Bilinear }
 
     public class Texture : Object
     {
