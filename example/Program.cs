@@ -21,7 +21,7 @@ int items = ItemCatalog.allItemDefs.Count, equipment = EquipmentCatalog.equipmen
 Chainloader.Load(typeof(Main), typeof(LookingGlassPlugin));
 RoR2Application.FinishLoad();
 
-static string Text(string token) => Regex.Replace(Language.GetString(token), "<.*?>", "");
+static string Text(string token) => Regex.Replace(Language.GetString(token) ?? "", "<.*?>", "");
 
 Console.WriteLine("\n== Content");
 var elegy = DLC1Content.Equipment.LunarPortalOnUse;
@@ -53,58 +53,77 @@ CharacterBody Monster(Vector3 position)
 
 static string Stats(CharacterBody body) => $"damage {body.damage:0.##}, max health {body.maxHealth:0.##}, jump power {body.jumpPower:0.##}, max jumps {body.maxJumpCount}, move speed {body.moveSpeed:0.##}, attack speed {body.attackSpeed:0.##}";
 
-Console.WriteLine("\n== Blessings of Terafirmae and the Speedy elite");
-Stage.Begin("golemplains");
-var playerBody = player.SpawnBody(Vector3.zero);
-Console.WriteLine($"player, no stacks: {Stats(playerBody)}");
-player.inventory.GiveItem(Recovered.LunarWings);
-Console.WriteLine($"player, 1 stack:   {Stats(playerBody)}");
-player.inventory.GiveItem(Recovered.LunarWings, 2);
-Console.WriteLine($"player, 3 stacks:  {Stats(playerBody)}");
-var speedy = Monster(new Vector3(0, 0, 30));
-Console.WriteLine($"golem:        {Stats(speedy)}");
-speedy.AddBuff(Recovered.SecretSpeedBuff);
-Console.WriteLine($"speedy golem: {Stats(speedy)}");
+CharacterBody playerBody = null;
 
-Console.WriteLine("\n== Elegy of Extinction");
-Stage.Begin("golemplains");
-playerBody = player.SpawnBody(Vector3.zero);
-var teleporter = new GameObject("Teleporter").AddComponent<TeleporterInteraction>();
-player.inventory.SetEquipmentIndex(elegy.equipmentIndex);
-for (var use = 1; use <= 2; use++)
-    Console.WriteLine($"use {use}: used {playerBody.equipmentSlot.ExecuteIfReady()}, shop portal prepared {teleporter.shouldAttemptToSpawnShopPortal}");
-
-Console.WriteLine("\n== Overloading Excavator");
-Stage.Begin("golemplains");
-playerBody = player.SpawnBody(Vector3.zero);
-var ahead = Monster(new Vector3(0, 0, 20));
-var near = new[] { ahead, Monster(new Vector3(6, 0, 22)), Monster(new Vector3(-5, 0, 17)), Monster(new Vector3(15, 0, 35)) };
-player.inventory.SetEquipmentIndex(Recovered.IrradiatingLaser.equipmentIndex);
-var slot = playerBody.equipmentSlot;
-slot.aimDirection = Vector3.forward;
-slot.UpdateTargets(slot.equipmentIndex, true);
-Console.WriteLine($"aiming: target {slot.currentTarget.hurtBox?.healthComponent.name} at {slot.currentTarget.transformToIndicateAt?.position}, indicator {slot.targetIndicator.active} ({slot.targetIndicator.visualizerPrefab?.name})");
-var health = near.Select(x => x.healthComponent.health).ToArray();
-Console.WriteLine($"use: used {slot.ExecuteIfReady()}, target irradiated {ahead.HasBuff(Recovered.Irradiated)}, laser damage {health[0] - ahead.healthComponent.health:0.##}");
-for (var step = 1; step <= 9f / Time.fixedDeltaTime; step++)
+// A new stage with the player at the origin; false when the piece is disabled in the config.
+bool Begin(string title, UnityEngine.Object piece)
 {
-    Time.Simulate(Time.fixedDeltaTime);
-    var now = near.Select(x => x.healthComponent.health).ToArray();
-    if (now.SequenceEqual(health)) continue;
-    Console.WriteLine($"t={step * Time.fixedDeltaTime:0.00}s pulse: damage to golems at {string.Join(", ", near.Select((x, i) => $"{Vector3.Distance(x.corePosition, ahead.corePosition):0.#}m {health[i] - now[i]:0.##}"))} (player damage {playerBody.damage:0.##}); irradiated {ahead.HasBuff(Recovered.Irradiated)}");
-    health = now;
+    Console.WriteLine($"\n== {title}");
+    if (!piece) Console.WriteLine("disabled in the config");
+    else
+    {
+        Stage.Begin("golemplains");
+        playerBody = player.SpawnBody(Vector3.zero);
+    }
+    return piece;
 }
-Console.WriteLine($"after {Recovered.IrradiateDuration.Value}s: irradiated {ahead.HasBuff(Recovered.Irradiated)}");
 
-Console.WriteLine("\n== Bottled Wisps");
-Stage.Begin("golemplains");
-playerBody = player.SpawnBody(Vector3.zero);
-var wispTargets = new[] { Monster(new Vector3(10, 0, 0)), Monster(new Vector3(0, 0, -25)), Monster(new Vector3(0, 0, 60)) };
-player.inventory.SetEquipmentIndex(Recovered.OrbOnUse.equipmentIndex);
-health = wispTargets.Select(x => x.healthComponent.health).ToArray();
-Console.WriteLine($"use: used {playerBody.equipmentSlot.ExecuteIfReady()}");
-Time.Simulate(3f);
-Console.WriteLine($"damage to golems at {string.Join(", ", wispTargets.Select((x, i) => $"{Vector3.Distance(x.corePosition, playerBody.corePosition):0}m {health[i] - x.healthComponent.health:0.##}"))} (player damage {playerBody.damage:0.##})");
+if (Begin("Blessings of Terafirmae", Recovered.LunarWings))
+{
+    Console.WriteLine($"player, no stacks: {Stats(playerBody)}");
+    player.inventory.GiveItem(Recovered.LunarWings);
+    Console.WriteLine($"player, 1 stack:   {Stats(playerBody)}");
+    player.inventory.GiveItem(Recovered.LunarWings, 2);
+    Console.WriteLine($"player, 3 stacks:  {Stats(playerBody)}");
+}
+
+if (Begin("The Speedy elite", Recovered.SecretSpeedBuff))
+{
+    var speedy = Monster(new Vector3(0, 0, 30));
+    Console.WriteLine($"golem:        {Stats(speedy)}");
+    speedy.AddBuff(Recovered.SecretSpeedBuff);
+    Console.WriteLine($"speedy golem: {Stats(speedy)}");
+}
+
+if (Begin("Elegy of Extinction", Recovered.EnableElegy.Value ? elegy : null))
+{
+    var teleporter = new GameObject("Teleporter").AddComponent<TeleporterInteraction>();
+    player.inventory.SetEquipmentIndex(elegy.equipmentIndex);
+    for (var use = 1; use <= 2; use++)
+        Console.WriteLine($"use {use}: used {playerBody.equipmentSlot.ExecuteIfReady()}, shop portal prepared {teleporter.shouldAttemptToSpawnShopPortal}");
+}
+
+if (Begin("Overloading Excavator", Recovered.IrradiatingLaser))
+{
+    var ahead = Monster(new Vector3(0, 0, 20));
+    var near = new[] { ahead, Monster(new Vector3(6, 0, 22)), Monster(new Vector3(-5, 0, 17)), Monster(new Vector3(15, 0, 35)) };
+    player.inventory.SetEquipmentIndex(Recovered.IrradiatingLaser.equipmentIndex);
+    var slot = playerBody.equipmentSlot;
+    slot.aimDirection = Vector3.forward;
+    slot.UpdateTargets(slot.equipmentIndex, true);
+    Console.WriteLine($"aiming: target {slot.currentTarget.hurtBox?.healthComponent.name} at {slot.currentTarget.transformToIndicateAt?.position}, indicator {slot.targetIndicator.active} ({slot.targetIndicator.visualizerPrefab?.name})");
+    var health = near.Select(x => x.healthComponent.health).ToArray();
+    Console.WriteLine($"use: used {slot.ExecuteIfReady()}, target irradiated {ahead.HasBuff(Recovered.Irradiated)}, laser damage {health[0] - ahead.healthComponent.health:0.##}");
+    for (var step = 1; step <= 9f / Time.fixedDeltaTime; step++)
+    {
+        Time.Simulate(Time.fixedDeltaTime);
+        var now = near.Select(x => x.healthComponent.health).ToArray();
+        if (now.SequenceEqual(health)) continue;
+        Console.WriteLine($"t={step * Time.fixedDeltaTime:0.00}s pulse: damage to golems at {string.Join(", ", near.Select((x, i) => $"{Vector3.Distance(x.corePosition, ahead.corePosition):0.#}m {health[i] - now[i]:0.##}"))} (player damage {playerBody.damage:0.##}); irradiated {ahead.HasBuff(Recovered.Irradiated)}");
+        health = now;
+    }
+    Console.WriteLine($"after {Recovered.IrradiateDuration.Value}s: irradiated {ahead.HasBuff(Recovered.Irradiated)}");
+}
+
+if (Begin("Bottled Wisps", Recovered.OrbOnUse))
+{
+    var wispTargets = new[] { Monster(new Vector3(10, 0, 0)), Monster(new Vector3(0, 0, -25)), Monster(new Vector3(0, 0, 60)) };
+    player.inventory.SetEquipmentIndex(Recovered.OrbOnUse.equipmentIndex);
+    var health = wispTargets.Select(x => x.healthComponent.health).ToArray();
+    Console.WriteLine($"use: used {playerBody.equipmentSlot.ExecuteIfReady()}");
+    Time.Simulate(3f);
+    Console.WriteLine($"damage to golems at {string.Join(", ", wispTargets.Select((x, i) => $"{Vector3.Distance(x.corePosition, playerBody.corePosition):0}m {health[i] - x.healthComponent.health:0.##}"))} (player damage {playerBody.damage:0.##})");
+}
 
 Console.WriteLine("\n== Wake Cart");
 var stages = new[] { "golemplains", "foggyswamp", "wispgraveyard", "blackbeach", "ancientloft", "habitat" };

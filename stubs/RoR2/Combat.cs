@@ -247,7 +247,7 @@ namespace RoR2.Orbs
     {
         public enum EffectType { Skull, Wisp }
 
-        public float damageValue, procCoefficient = 1f, scale = 1f;
+        public float damageValue, procCoefficient = 1f;
         public GameObject attacker;
         public TeamIndex teamIndex;
         public bool isCrit;
