@@ -28,7 +28,7 @@ namespace RoR2
                 Add<Sprite>(png + ".png");
             Add("Junk_DLC4/Cart/texWakeCartBodyIcon.png", new Texture2D(1, 1));
             foreach (var prefab in new[] { "Junk_DLC1/PickupAffixSecretSpeed", "Junk_DLC1/IrradiatingLaser/PickupIrradiatingLaser", "Junk_DLC1/LunarWings/PickupLunarWings", "Junk_DLC1/OrbOnUse/PickupOrbOnUse", "Base/Golem/TracerGolem", "Base/Croco/CrocoDiseaseImpactEffect", "Base/Croco/CrocoLeapExplosion", "Base/Common/VFX/TeleportOutBoom" })
-                Add(prefab + ".prefab", Prefab(prefab.Substring(prefab.LastIndexOf('/') + 1)));
+                Add(prefab + ".prefab", Prefab(prefab));
             table["Prefabs/LightningIndicator"] = Prefab("LightningIndicator");
 
             foreach (var name in new[] { "Entangle", "Nullified", "LunarSecondaryRoot", "Poisoned" }) BuffDef("Base/Common/bd" + name, true);
@@ -92,7 +92,8 @@ namespace RoR2
             return asset;
         }
 
-        static GameObject Prefab(string name) => new(name) { isAsset = true };
+        // A prefab asset named after the last part of its path.
+        static GameObject Prefab(string path) => new(path.Substring(path.LastIndexOf('/') + 1)) { isAsset = true };
 
         static void BuffDef(string path, bool debuff)
         {
@@ -119,7 +120,7 @@ namespace RoR2
         // box group whose main hurt box has a box collider.
         static GameObject Body(string path, string token, string english, float moveSpeed, int jumps, float health, bool inGame)
         {
-            var go = Add(path + ".prefab", Prefab(path.Substring(path.LastIndexOf('/') + 1)));
+            var go = Add(path + ".prefab", Prefab(path));
             var body = go.AddComponent<CharacterBody>();
             body.baseNameToken = token;
             body.baseMoveSpeed = moveSpeed;
@@ -150,7 +151,7 @@ namespace RoR2
 
         static GameObject Master(string path, GameObject body, TeamIndex team, bool inGame)
         {
-            var go = Add(path + ".prefab", Prefab(path.Substring(path.LastIndexOf('/') + 1)));
+            var go = Add(path + ".prefab", Prefab(path));
             var master = go.AddComponent<CharacterMaster>();
             master.bodyPrefab = body;
             master.teamIndex = team;

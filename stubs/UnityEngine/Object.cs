@@ -40,7 +40,6 @@ namespace UnityEngine
             {
                 var copyRoot = (GameObject)rootCopy;
                 copyRoot.isAsset = false;
-                copyRoot.transform.parent?.children.Remove(copyRoot.transform);
                 copyRoot.transform.parent = null;
                 foreach (var component in map.Values.OfType<Component>().ToList()) component.Wake();
             }
