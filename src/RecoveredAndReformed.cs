@@ -189,7 +189,6 @@ namespace RecoveredAndReformed
             var ramp = new Texture2D(256, 8, TextureFormat.RGBA32, false);
             ramp.wrapMode = TextureWrapMode.Clamp;
             ramp.filterMode = FilterMode.Bilinear;
-            var px = ramp;
             for (var x = 0; x < 256; x++)
             {
                 var t = x / 255f;
@@ -199,11 +198,11 @@ namespace RecoveredAndReformed
                 var c = t < 0.5f ? Color.Lerp(color * 0.15f, color, t * 2f) : Color.Lerp(color, Color.white, (t - 0.5f) * 2f);
                 // Multiplying by 0.15 also scales alpha, so alpha is forced back to opaque.
                 c.a = 1f;
-                for (var y = 0; y < 8; y++) px.SetPixel(x, y, c);
+                for (var y = 0; y < 8; y++) ramp.SetPixel(x, y, c);
             }
             // Apply uploads the pixels to the GPU. Without it the SetPixel calls would not show
             // up.
-            px.Apply();
+            ramp.Apply();
             return ramp;
         }
         #endregion
