@@ -254,46 +254,46 @@ namespace RecoveredAndReformed
 			bp.bodyFlags &= ~(CharacterBody.BodyFlags)0x10000000;
 			if (!bp.portraitIcon) bp.portraitIcon = Main.vanilla<Texture2D>("Junk_DLC4/Cart/texWakeCartBodyIcon", "png");
 
-			EntityStateMachine cartBody = null;
+			EntityStateMachine bodyStateMachine = null;
 			foreach (EntityStateMachine esm in body.GetComponents<EntityStateMachine>())
 			{
-				if (esm.customName == "Body") cartBody = esm;
+				if (esm.customName == "Body") bodyStateMachine = esm;
 				// A state machine with no initial state falls back to its main state, or to the
 				// generic character main state when it has none.
 				if (esm.initialStateType.stateType == null) esm.initialStateType = esm.mainStateType.stateType != null ? esm.mainStateType : new(typeof(EntityStates.GenericCharacterMain));
 			}
 			// Without a death behavior the body would have no death state to enter; it is added
 			// only if a Body state machine was found.
-			if (cartBody && !body.GetComponent<CharacterDeathBehavior>())
+			if (bodyStateMachine && !body.GetComponent<CharacterDeathBehavior>())
 			{
 				CharacterDeathBehavior cdb = body.AddComponent<CharacterDeathBehavior>();
-				cdb.deathStateMachine = cartBody;
+				cdb.deathStateMachine = bodyStateMachine;
 				cdb.deathState = new(typeof(EntityStates.GenericCharacterDeath));
 				cdb.idleStateMachine = [];
 			}
 
 			HurtBoxGroup group = body.GetComponentInChildren<HurtBoxGroup>();
-			HurtBox weakPoint = group ? group.mainHurtBox : null;
-			if (weakPoint)
+			HurtBox mainHurtBox = group ? group.mainHurtBox : null;
+			if (mainHurtBox)
 			{
-				weakPoint.isBullseye = true;
-				BoxCollider box = weakPoint.GetComponent<BoxCollider>();
-				GameObject hitBox = new("WeakPointHurtBox") { layer = weakPoint.gameObject.layer };
-				hitBox.transform.SetParent(weakPoint.transform, false);
+				mainHurtBox.isBullseye = true;
+				BoxCollider box = mainHurtBox.GetComponent<BoxCollider>();
+				GameObject weakPoint = new("WeakPointHurtBox") { layer = mainHurtBox.gameObject.layer };
+				weakPoint.transform.SetParent(mainHurtBox.transform, false);
 				// Places the weak point on the back face of the main box collider, or at the hurt
 				// box origin when there is no box.
-				hitBox.transform.localPosition = box ? box.center - new Vector3(0, 0, box.size.z * 0.5f) : Vector3.zero;
-				SphereCollider sphere = hitBox.AddComponent<SphereCollider>();
+				weakPoint.transform.localPosition = box ? box.center - new Vector3(0, 0, box.size.z * 0.5f) : Vector3.zero;
+				SphereCollider sphere = weakPoint.AddComponent<SphereCollider>();
 				sphere.isTrigger = true;
 				sphere.radius = 0.7f;
-				HurtBox hbb = hitBox.AddComponent<HurtBox>();
-				hbb.healthComponent = body.GetComponent<HealthComponent>();
-				hbb.hurtBoxGroup = group;
-				hbb.isSniperTarget = true;
+				HurtBox weakPointHurtBox = weakPoint.AddComponent<HurtBox>();
+				weakPointHurtBox.healthComponent = body.GetComponent<HealthComponent>();
+				weakPointHurtBox.hurtBoxGroup = group;
+				weakPointHurtBox.isSniperTarget = true;
 				// The new hurt box takes the next free index, and the bullseye count is recounted
 				// after it is appended.
-				hbb.indexInGroup = (short)group.hurtBoxes.Length;
-				group.hurtBoxes = [.. group.hurtBoxes.Append(hbb)];
+				weakPointHurtBox.indexInGroup = (short)group.hurtBoxes.Length;
+				group.hurtBoxes = [.. group.hurtBoxes.Append(weakPointHurtBox)];
 				group.bullseyeCount = group.hurtBoxes.Count(x => x && x.isBullseye);
 			}
 
